@@ -1,14 +1,13 @@
 using System;
 using System.IO;
 using System.Net;
-using System.Security.Cryptography;
 using System.Text;
 using System.Web.Script.Serialization;
 
 namespace BrateNex {
     public static class Lic {
         // The Computer ID the user quotes for activation: the same on every run on this machine.
-        public static string PcId(){using(SHA256 sha=SHA256.Create())return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(Environment.MachineName))).Replace("-","").Substring(0,16);}
+        public static string PcId(){return CatalogCheck.Hash(new MemoryStream(Encoding.UTF8.GetBytes(Environment.MachineName))).Substring(0,16).ToUpperInvariant();}
     }
 
     // The paid scripts that the activation server allows this Computer ID for a release.
