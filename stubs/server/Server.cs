@@ -61,6 +61,6 @@ namespace BrateNex.Stubs {
         }
 
         // Usage: mono Server.exe [prefix], by default http://localhost:8517/ as in the updater's App.config.
-        public static void Main(string[] args){Start(args.Length>0?args[0]:"http://localhost:8517/");Thread.Sleep(Timeout.Infinite);}
+        static void Main(string[] args){Start(args.Length>0?args[0]:"http://localhost:8517/");Thread.Sleep(Timeout.Infinite);}
     }
 }
