@@ -295,9 +295,12 @@ namespace BrateNex {
                 // reported as failed.
                 foreach(PackageState ps in refreshed.Packages)if(selected.Contains(ps.Package)&&!ps.Current)throw new IOException("Some selected files did not pass the final check.");
                 if(refreshed.AllCurrent)RecordCurrent(release.version);
-                PaidAccess.Apply(refreshed,await Task.Run(delegate{return PaidAccess.Read(root,release.version);}));
+                // The files are installed by now, so an activation failure is only reported.
+                string activationError=null;
+                try{PaidAccess.Apply(refreshed,await Task.Run(delegate{return PaidAccess.Read(root,release.version);}));}catch(Exception ex){activationError=ex.Message;}
                 ShowCatalog(release,catalog,refreshed);
                 status.Text="Selected updates installed successfully. Replaced files backed up in G Tool Script Backups.";
+                if(activationError!=null)contents.AppendText("\r\n\r\nActivation check failed. Use Refresh activation. "+activationError);
             }catch(OperationCanceledException){title.Text="Update cancelled";status.Text="No script changes were applied.";}
             catch(Exception ex){MessageBox.Show(this,"Update was not completed.\n\n"+ex.Message,"G Tool update",MessageBoxButtons.OK,MessageBoxIcon.Warning);status.Text="Update failed. Check the message before retrying.";}
             finally{downloading=false;cancelled=false;later.Enabled=true;later.Text="Open iProg";packages.Enabled=true;update.Enabled=inventory!=null&&!inventory.AllCurrent;skip.Enabled=true;try{Directory.Delete(temp,true);}catch{}}
