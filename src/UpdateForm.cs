@@ -87,13 +87,11 @@ namespace BrateNex {
                 // disposal check before touching controls.
                 if(IsDisposed)return;
                 ScriptCatalog verified=await Task.Run(delegate{
-                    ScriptCatalog item=CatalogCheck.Verify(OnlineUpdates.ReadCatalog(found),found);
-                    return item;
+                    return CatalogCheck.Verify(OnlineUpdates.ReadCatalog(found),found);
                 });
                 if(IsDisposed)return;
                 Inventory scan=await Task.Run(delegate{
-                    Inventory item=CatalogCheck.Scan(root,verified,new Action<int,string>(ScanProgress),delegate{return cancelled;});
-                    return item;
+                    return CatalogCheck.Scan(root,verified,ScanProgress,delegate{return cancelled;});
                 });
                 if(IsDisposed)return;
                 // Activation failure does not stop the check. The catalog is still shown, and
@@ -258,18 +256,18 @@ namespace BrateNex {
                 foreach(ScriptPackage pkg in selected){
                     // start snapshots before, because before advances after the await while
                     // progress callbacks may still be running.
-                    ScriptPackage active=pkg;long start=before;
+                    long start=before;
                     string archive=await Task.Run(delegate{
-                        return DirectUpdates.Fetch(root,active.download,temp,new Action<int>(delegate(int value){
+                        return DirectUpdates.Fetch(root,pkg.download,temp,delegate(int value){
                             // The callback runs on the worker thread. BeginInvoke moves the update
                             // to the UI thread.
-                            BeginInvoke(new Action(delegate {bar.Value=(int)((start+active.download.bytes*value/100)*100/total);status.Text="Downloading "+active.name+": "+value+"%";}));
-                        }),delegate{return cancelled;});
+                            BeginInvoke(new Action(delegate {bar.Value=(int)((start+pkg.download.bytes*value/100)*100/total);status.Text="Downloading "+pkg.name+": "+value+"%";}));
+                        },delegate{return cancelled;});
                     });
                     // All packages stage into one folder and one expected-file map. The map's
                     // case-insensitive keys make paths that differ only by case share an entry.
-                    await Task.Run(delegate{DirectUpdates.Stage(root,active,archive,staged,expected);});
-                    before+=active.download.bytes;verified++;status.Text="Verified "+verified+" / "+selected.Count+" packages";
+                    await Task.Run(delegate{DirectUpdates.Stage(root,pkg,archive,staged,expected);});
+                    before+=pkg.download.bytes;verified++;status.Text="Verified "+verified+" / "+selected.Count+" packages";
                 }
                 // Cancellation is honoured only before Commit, so a cancel leaves installed
                 // scripts untouched.
@@ -279,16 +277,15 @@ namespace BrateNex {
                 // downloading is true.
                 later.Enabled=false;
                 title.Text="Installing verified scripts";
-                string backup=await Task.Run(delegate {return DirectUpdates.Commit(root,staged,expected,new Action<int,string>(delegate(int value,string file){
+                await Task.Run(delegate {return DirectUpdates.Commit(root,staged,expected,delegate(int value,string file){
                     BeginInvoke(new Action(delegate {bar.Value=value;status.Text="Installing: "+file;}));
-                }));});
+                });});
                 title.Text="Checking installed updates...";
                 // Resetting the progress memory lets the first report of the new scan through.
                 previousProgress=-1;
                 var refreshed=await Task.Run(delegate{
                     // The final scan cannot be cancelled.
-                    Inventory item=CatalogCheck.Scan(root,catalog,new Action<int,string>(ScanProgress),delegate{return false;});
-                    return item;
+                    return CatalogCheck.Scan(root,catalog,ScanProgress,delegate{return false;});
                 });
                 // Every selected package must read as current after install, or the run is
                 // reported as failed.
