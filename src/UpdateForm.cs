@@ -166,23 +166,23 @@ namespace BrateNex {
             var sortedReleases=new List<ReleaseNote>(c.releases);
             // Releases are listed newest first.
             sortedReleases.Sort(delegate(ReleaseNote a,ReleaseNote b){return b.number.CompareTo(a.number);});
-            foreach(ReleaseNote read in sortedReleases) {
-                ReleaseNote note=read;var releaseStatus=scan.ReleaseStatus(note.number);
+            foreach(ReleaseNote note in sortedReleases) {
+                var releaseStatus=scan.ReleaseStatus(note.number);
                 var item=new TreeNode("Release "+note.number+" - "+note.title+" ["+(releaseStatus=="Update / repair available"?"Needs update":releaseStatus)+"]")
                 {Tag=note,Checked=releaseStatus!="Current",ForeColor=releaseStatus=="Current"?Color.SeaGreen:Color.DarkOrange};
-                foreach(PackageState read2 in scan.Packages)
-                    if(read2.Package.release==note.number)
-                        item.Nodes.Add(new TreeNode(read2.Package.name+" - "+read2.Status+" ["+read2.AccessStatus+"]")
-                        {Tag=read2,Checked=!read2.Current&&read2.AccessKnown&&read2.AccessAllowed,
-                        ForeColor=!read2.AccessAllowed?Color.DimGray:read2.Current?Color.SeaGreen:Color.DarkOrange});
+                foreach(PackageState ps in scan.Packages)
+                    if(ps.Package.release==note.number)
+                        item.Nodes.Add(new TreeNode(ps.Package.name+" - "+ps.Status+" ["+ps.AccessStatus+"]")
+                        {Tag=ps,Checked=!ps.Current&&ps.AccessKnown&&ps.AccessAllowed,
+                        ForeColor=!ps.AccessAllowed?Color.DimGray:ps.Current?Color.SeaGreen:Color.DarkOrange});
                 packages.Nodes.Add(item);
             }
             // Packages with release 0 go here. This node is added only if it has children.
             var other=new TreeNode("Other script packages"){Checked=true};
-            foreach(PackageState read2 in scan.Packages)
-                if(read2.Package.release==0)other.Nodes.Add(new TreeNode(read2.Package.name+" - "+read2.Status+" ["+read2.AccessStatus+"]")
-                {Tag=read2,Checked=!read2.Current&&read2.AccessKnown&&read2.AccessAllowed,
-                 ForeColor=!read2.AccessAllowed?Color.DimGray:read2.Current?Color.SeaGreen:Color.DarkOrange});
+            foreach(PackageState ps in scan.Packages)
+                if(ps.Package.release==0)other.Nodes.Add(new TreeNode(ps.Package.name+" - "+ps.Status+" ["+ps.AccessStatus+"]")
+                {Tag=ps,Checked=!ps.Current&&ps.AccessKnown&&ps.AccessAllowed,
+                 ForeColor=!ps.AccessAllowed?Color.DimGray:ps.Current?Color.SeaGreen:Color.DarkOrange});
             if(other.Nodes.Count>0)packages.Nodes.Add(other);
             packages.EndUpdate();
             // Selecting the first node fills the contents box with the newest release.
@@ -199,7 +199,7 @@ namespace BrateNex {
             if(note!=null){
                 var sb=new StringBuilder();
                 sb.AppendLine("RELEASE "+note.number+" - "+note.title).AppendLine("Date: "+note.date).AppendLine("Installed status: "+inventory.ReleaseStatus(note.number)).AppendLine().AppendLine(note.summary).AppendLine();
-                foreach(string read in(note.items??new string[0]))sb.AppendLine("- "+read);sb.AppendLine().AppendLine("Installed package checks:");
+                foreach(string line in(note.items??new string[0]))sb.AppendLine("- "+line);sb.AppendLine().AppendLine("Installed package checks:");
                 foreach(PackageState ps in inventory.Packages)if(ps.Package.release==note.number)sb.AppendLine(ps.Package.name+": "+ps.Status);
                 contents.Text=sb.ToString();
             }else{
